@@ -27,11 +27,11 @@ class AccMonitorWatcher
 
         var resultados = plcdemo.DatabaseHelper.EjecutarConsultaAsync(
                                 sqlQuery: sql,
-                                columnas: columnas
+                                columnasNecesarias: columnas
                             ).Result;
 
         var row = resultados.FirstOrDefault();
-        return row != null && row["max_id"] != DBNull.Value ? Convert.ToInt32(row["max_id"]) : 0;
+        return row != null && row["max_id"].ToString() != "" ? Convert.ToInt32(row["max_id"]) : 0;
     }
 
     private static async Task RevisarNuevosLogs()

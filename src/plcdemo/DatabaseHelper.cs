@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.OleDb;
 using System.Linq;
 using System.Threading.Tasks;
-using WebSocketServer;
+using static plcdemo.WebSocketServer;
 using System.Net.Http;
 using Newtonsoft.Json; // Necesitarás agregar Newtonsoft.Json via NuGet
 
