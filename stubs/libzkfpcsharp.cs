@@ -99,9 +99,10 @@ namespace libzkfpcsharp
         public static int DBIdentify(IntPtr dbHandle, byte[] fpTemplate, ref int fid, ref int score)
         {
             if (dbHandle != baseDeDatos || plantillas == null) return zkfp.ZKFP_ERR_INVALID_HANDLE;
+            byte[] buscada = Plantilla(fpTemplate); // Las guardadas ya están recortadas en DBAdd
             foreach (var par in plantillas)
             {
-                if (MismoDedo(par.Value, fpTemplate))
+                if (par.Value.SequenceEqual(buscada))
                 {
                     fid = par.Key;
                     score = 100;
