@@ -12,7 +12,18 @@ class AccMonitorWatcher
     {
         ultimoId = ObtenerUltimoIdDeAcceso();
         timer = new System.Timers.Timer(1000); // revisa cada 1s
-        timer.Elapsed += async (sender, e) => await RevisarNuevosLogs();
+        timer.Elapsed += async (sender, e) =>
+        {
+            // Un error en una revisión no debe terminar el programa; la siguiente lo vuelve a intentar
+            try
+            {
+                await RevisarNuevosLogs();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error al revisar acc_monitor_log: " + ex.Message);
+            }
+        };
         timer.AutoReset = true;
         timer.Enabled = true;
     }
@@ -36,9 +47,11 @@ class AccMonitorWatcher
 
     private static async Task RevisarNuevosLogs()
     {
-        string sqlQuery = @"SELECT TOP 1 id, time, pin, card_no, device_name, event_type, description 
+        // Todos los eventos nuevos desde la última revisión, del más antiguo al más reciente
+        string sqlQuery = @"SELECT id, time, pin, card_no, device_name, event_type, description 
                         FROM acc_monitor_log 
-                        ORDER BY id DESC";
+                        WHERE id > @ultimoId
+                        ORDER BY id";
 
         var columnas = new List<(string, string)>
         {
@@ -51,10 +64,9 @@ class AccMonitorWatcher
             ("description", "description")
         };
 
-        var resultados = await plcdemo.DatabaseHelper.EjecutarConsultaAsync(sqlQuery, columnas);
-        var resultado = resultados.FirstOrDefault();
+        var resultados = await plcdemo.DatabaseHelper.EjecutarConsultaAsync(sqlQuery, columnas, ("@ultimoId", ultimoId));
 
-        if (resultado != null)
+        foreach (var resultado in resultados)
         {
             int currentId = Convert.ToInt32(resultado["id"]);
 

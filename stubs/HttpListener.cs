@@ -5,6 +5,8 @@
 // (RFC 6455, lado servidor) lo da el paquete NuGet System.Net.WebSockets.WebSocketProtocol.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -37,14 +39,26 @@ namespace plcdemo
                 // Leer la petición HTTP hasta la línea vacía, byte a byte para no tocar los marcos WebSocket que siguen
                 var cabecera = new StringBuilder();
                 var byteLeido = new byte[1];
-                while (!cabecera.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(byteLeido, 0, 1) == 1)
+                try
                 {
-                    cabecera.Append((char)byteLeido[0]);
+                    while (!cabecera.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(byteLeido, 0, 1) == 1)
+                    {
+                        cabecera.Append((char)byteLeido[0]);
+                    }
+                }
+                catch (IOException)
+                {
+                    // Como HttpListener: una conexión cortada antes de terminar su petición no llega a GetContextAsync
+                    cliente.Close();
+                    continue;
                 }
                 var lineas = cabecera.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 var partes = lineas.Length > 0 ? lineas[0].Split(' ') : new string[0];
-                var headers = lineas.Skip(1).Where(l => l.Contains(':')).ToDictionary(
-                    l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim(), StringComparer.OrdinalIgnoreCase);
+                var headers = new NameValueCollection();
+                foreach (var l in lineas.Skip(1).Where(l => l.Contains(':')))
+                {
+                    headers[l.Substring(0, l.IndexOf(':')).Trim()] = l.Substring(l.IndexOf(':') + 1).Trim();
+                }
 
                 var context = new Context(cliente, headers) { Request = { Url = new Uri(new Uri(Prefixes[0]), partes.Length > 1 ? partes[1] : "/") } };
 
@@ -61,24 +75,28 @@ namespace plcdemo
         public class Context
         {
             private readonly TcpClient cliente;
-            private readonly Dictionary<string, string> headers;
             public Request Request { get; } = new Request();
             public Response Response { get; }
             public WebSocket WebSocket { get; private set; }
 
-            internal Context(TcpClient cliente, Dictionary<string, string> headers)
+            internal Context(TcpClient cliente, NameValueCollection headers)
             {
                 this.cliente = cliente;
-                this.headers = headers;
                 Response = new Response(cliente);
-                Request.IsWebSocketRequest = headers.TryGetValue("Upgrade", out var upgrade) && upgrade.Equals("websocket", StringComparison.OrdinalIgnoreCase)
-                    && headers.ContainsKey("Sec-WebSocket-Key");
+                Request.Headers = headers;
+                Request.IsWebSocketRequest = string.Equals(headers["Upgrade"], "websocket", StringComparison.OrdinalIgnoreCase);
             }
 
             public async Task<Context> AcceptWebSocketAsync(string subProtocol)
             {
+                // Como HttpListener, un saludo sin clave falla aquí y no en IsWebSocketRequest
+                if (string.IsNullOrEmpty(Request.Headers["Sec-WebSocket-Key"]))
+                {
+                    throw new WebSocketException("Falta la cabecera Sec-WebSocket-Key");
+                }
+
                 // Respuesta al saludo de RFC 6455: SHA-1 de la clave más el GUID fijo, en base64
-                string clave = headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+                string clave = Request.Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
                 string aceptar;
                 using (var sha1 = SHA1.Create())
                 {
@@ -99,6 +117,7 @@ namespace plcdemo
         public class Request
         {
             public bool IsWebSocketRequest { get; internal set; }
+            public NameValueCollection Headers { get; internal set; }
             public Uri Url { get; internal set; }
         }
 

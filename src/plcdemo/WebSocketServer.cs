@@ -19,6 +19,9 @@ namespace plcdemo
 
         private static readonly string puerto = ConfigurationHelper.GetConfigValue("Puerto");
 
+        // Origen de las páginas de la aplicación web (Dominio), las únicas que pueden abrir un WebSocket desde el navegador
+        private static readonly string origenPermitido = new Uri(ConfigurationHelper.GetUrl("Dominio")).GetLeftPart(UriPartial.Authority);
+
         public static async Task StartServer()
         {
             var listener = new HttpListener();
@@ -39,10 +42,22 @@ namespace plcdemo
                 var context = await listener.GetContextAsync();
                 var request = context.Request;
 
-                if (request.IsWebSocketRequest)
+                // Un cliente que no es navegador no manda Origin; una página de otro sitio sí y se rechaza
+                string origen = request.Headers["Origin"];
+                if (request.IsWebSocketRequest && (origen == null || origen == origenPermitido))
                 {
-                    var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
-                    var webSocket = wsContext.WebSocket;
+                    WebSocket webSocket;
+                    try
+                    {
+                        var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
+                        webSocket = wsContext.WebSocket;
+                    }
+                    catch (Exception ex)
+                    {
+                        // Un saludo fallido o interrumpido no detiene el servidor
+                        Console.WriteLine($"Error en el saludo WebSocket: {ex.Message}");
+                        continue;
+                    }
 
                     string clientId = Guid.NewGuid().ToString();
                     string path = request.Url.AbsolutePath;
@@ -97,6 +112,7 @@ namespace plcdemo
         private static async Task HandleWebSocketAsync(WebSocket webSocket, string clientId, string path, Func<string, Task> processMessage)
         {
             var buffer = new byte[4096];
+            var mensaje = new System.IO.MemoryStream();
 
             try
             {
@@ -107,11 +123,23 @@ namespace plcdemo
 
                     if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                        // Juntar los fragmentos hasta el final del mensaje
+                        mensaje.Write(buffer, 0, result.Count);
+                        if (!result.EndOfMessage) continue;
+
+                        var message = Encoding.UTF8.GetString(mensaje.ToArray());
+                        mensaje.SetLength(0);
                         Console.WriteLine($"Mensaje recibido del cliente {clientId}: {message}");
 
-                        // Llamar al método de procesamiento con el mensaje
-                        await processMessage(message);
+                        // Llamar al método de procesamiento con el mensaje; un mensaje con error no termina la conexión
+                        try
+                        {
+                            await processMessage(message);
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"Error al procesar el mensaje del cliente {clientId}: {ex.Message}");
+                        }
                     }
 
                 } while (!result.CloseStatus.HasValue);

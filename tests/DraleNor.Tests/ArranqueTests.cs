@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,6 +20,22 @@ public class ArranqueTests
     [Fact]
     public async Task ArrancaConElPanelYAceptaWebSockets()
     {
+        // Un saludo sin Sec-WebSocket-Key no detiene el servidor
+        int marca = programa.Marca();
+        using (var tcp = new TcpClient("127.0.0.1", int.Parse(ConfigurationHelper.GetConfigValue("Puerto"))))
+        {
+            var saludo = Encoding.ASCII.GetBytes("GET /logs/ HTTP/1.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n");
+            tcp.GetStream().Write(saludo, 0, saludo.Length);
+            await programa.EsperarSalida("Error en el saludo WebSocket", marca);
+        }
+
+        // Una página de la aplicación web puede abrir el WebSocket; una de otro sitio no
+        using (var ws = await Programa.Conectar("/logs/", ConfigurationHelper.GetUrl("Dominio")))
+        {
+            Assert.Equal(WebSocketState.Open, ws.State);
+        }
+        await Assert.ThrowsAnyAsync<System.Exception>(() => Programa.Conectar("/logs/", "http://otro.example"));
+
         using (var ws = await Programa.Conectar("/logs/"))
         {
             Assert.Equal(WebSocketState.Open, ws.State);

@@ -50,6 +50,14 @@ public class BaseDeDatosTests
     public async Task GetClientsToImportDevuelveEsosUsuarios()
     {
         Assert.Equal(new[] { "201", "202" }, Ids(await Pedir("/get-clients-to-import/", "action=GetClientsToImport&id=201,202")).OrderBy(i => i));
+
+        // Un mensaje sin id no cierra la conexión, y uno de más de 4096 bytes llega entero
+        using (var ws = await Programa.Conectar("/get-clients-to-import/"))
+        {
+            await Programa.Enviar(ws, "action=GetClientsToImport");
+            await Programa.Enviar(ws, "action=GetClientsToImport&id=" + string.Join(",", Enumerable.Range(1000, 1000)) + ",201,202");
+            Assert.Equal(new[] { "201", "202" }, Ids(await Programa.Recibir(ws)).OrderBy(i => i));
+        }
     }
 
     [Fact]
@@ -100,9 +108,10 @@ public class BaseDeDatosTests
     {
         using (var logs = await Programa.Conectar("/logs/"))
         {
-            programa.Sql("INSERT INTO acc_monitor_log (time, pin, card_no, device_name, event_type, description) VALUES (datetime('now'), '201', '111', 'C3-100', 0, 'Apertura normal')");
+            // Dos accesos en la misma revisión llegan los dos, en orden
+            programa.Sql("INSERT INTO acc_monitor_log (time, pin, card_no, device_name, event_type, description) VALUES (datetime('now'), '201', '111', 'C3-100', 0, 'Apertura normal')," +
+                "(datetime('now'), '0', '', 'C3-100', 27, 'Usuario no registrado')");
             Assert.Equal(201, (int)(await Programa.Recibir(logs))["id_client"]);
-            programa.Sql("INSERT INTO acc_monitor_log (time, pin, card_no, device_name, event_type, description) VALUES (datetime('now'), '0', '', 'C3-100', 27, 'Usuario no registrado')");
             Assert.True((bool)(await Programa.Recibir(logs))["identify_fail"]);
 
             int marca = programa.Marca();

@@ -87,10 +87,14 @@ public class Programa : IDisposable
         lock (salida) Assert.Fail($"No apareció \"{texto}\" en la salida:\n{salida}");
     }
 
-    public static async Task<ClientWebSocket> Conectar(string path)
+    public static async Task<ClientWebSocket> Conectar(string path, string origen = null)
     {
         var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigurationHelper.GetConfigValue("Puerto")}{path}"), CancellationToken.None);
+        if (origen != null) ws.Options.SetRequestHeader("Origin", origen);
+        // El ConnectAsync de Mono no atiende su CancellationToken: si el servidor ya no acepta, falla a los 30 s
+        var conectar = ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigurationHelper.GetConfigValue("Puerto")}{path}"), CancellationToken.None);
+        if (await Task.WhenAny(conectar, Task.Delay(30000)) != conectar) throw new TimeoutException("El servidor no aceptó el WebSocket");
+        await conectar;
         return ws;
     }
 
