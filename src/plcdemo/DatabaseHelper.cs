@@ -415,7 +415,7 @@ namespace plcdemo
             string Options = ""; // Opciones adicionales
 
             // Obtener la lista de IDs de los clientes
-            List<int> failed_clients = clientsData.Select(client => client.id).ToList();
+            List<int> activatedClients = clientsData.Select(client => client.id).ToList();
 
             foreach (var client in clientsData)
             {
@@ -438,7 +438,7 @@ namespace plcdemo
                         string[] info = lines[i].Split(',');
 
                         // Verificar si es un cliente activado y actualizar sus fechas
-                        if (info.Length > 2 && failed_clients.Contains(int.Parse(info[2])))
+                        if (info.Length > 2 && activatedClients.Contains(int.Parse(info[2])))
                         {
                             // Actualizar start_time y end_time en los campos correspondientes
                             string updatedUserInfo = $"Pin={info[2]}\tCardNo={info[1]}\tName={info[7]}\tStartTime={client.start_time:yyyyMMdd}\tEndTime={client.end_time:yyyyMMdd}\r\n";
