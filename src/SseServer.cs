@@ -124,15 +124,13 @@ class SseServer
 
     public static async Task SendFailCheckInAsync()
     {
-        bool identifyFail = true;
-        string jsonMessage = $"{{\"identify_fail\": {identifyFail.ToString().ToLower()}}}";
+        string jsonMessage = "{\"identify_fail\": true}";
         await SendSseEventAsync(jsonMessage);
     }
 
     public static async Task SuccessRegisterAsync()
     {
-        bool identifySuccess = true;
-        string jsonMessage = $"{{\"success_register\": {identifySuccess.ToString().ToLower()}}}";
+        string jsonMessage = "{\"success_register\": true}";
         await SendSseEventAsync(jsonMessage);
     }
 
@@ -144,8 +142,7 @@ class SseServer
 
     public static async Task SendConflictCheckInAsync()
     {
-        bool conflict = true;
-        string jsonMessage = $"{{\"conflict\": {conflict.ToString().ToLower()}}}";
+        string jsonMessage = "{\"conflict\": true}";
         await SendSseEventAsync(jsonMessage);
     }
 }

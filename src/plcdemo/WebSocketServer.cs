@@ -312,10 +312,8 @@ namespace plcdemo
 
         public static async Task SendConflictCheckInAsync()
         {
-            bool conflict = true;
-
             // Formar un mensaje JSON
-            var jsonMessage = "{\"conflict\": " + conflict.ToString().ToLower() + "}";
+            var jsonMessage = "{\"conflict\": true}";
 
             // Enviar el mensaje en JSON
             await WebSocketServer.SendMessageToPathAsync("/register-client/", jsonMessage);
@@ -324,10 +322,8 @@ namespace plcdemo
 
         public static async Task SendFailRegisterAsync()
         {
-            bool conflict = true;
-
             // Formar un mensaje JSON
-            var jsonMessage = "{\"fail\": " + conflict.ToString().ToLower() + "}";
+            var jsonMessage = "{\"fail\": true}";
 
             // Enviar el mensaje en JSON
             await WebSocketServer.SendMessageToPathAsync("/register-client/", jsonMessage);
@@ -335,10 +331,8 @@ namespace plcdemo
 
         public static async Task SuccessRegisterAsync()
         {
-            bool identifySuccess = true;
-
             // Formar un mensaje JSON
-            var jsonMessage = "{\"success_register\": " + identifySuccess.ToString().ToLower() + "}";
+            var jsonMessage = "{\"success_register\": true}";
 
             // Enviar el mensaje en JSON
             await WebSocketServer.SendMessageToPathAsync("/register-client/", jsonMessage);
@@ -355,10 +349,8 @@ namespace plcdemo
 
         public static async Task SendFailCheckInAsync()
         {
-            bool identifyFail = true;
-
             // Formar un mensaje JSON
-            var jsonMessage = "{\"identify_fail\": " + identifyFail.ToString().ToLower() + "}";
+            var jsonMessage = "{\"identify_fail\": true}";
 
             // Enviar el mensaje en JSON
             await WebSocketServer.SendMessageToPathAsync("/logs/", jsonMessage);
